@@ -21,19 +21,25 @@ namespace Example
 		public MessageHud Hud { get; private set; }
 		public List<Pickable> Pickables { get; } = new List<Pickable>();
 		GameObject prefabs;
+		static Plugin loaded;
 
-		/// <summary>Settings are lines "Section.Key=value" written to the plug-in's config first.</summary>
+		/// <summary>The loader loads the plug-in once per process; settings are lines
+		/// "Section.Key=value" written to its config before that.</summary>
 		public static World Start(string folder, bool graphics, params string[] settings)
 		{
 			Engine.Clear();
 			UnityEngine.Random.InitState(7);
 			SystemInfo.graphicsDeviceType = graphics ? UnityEngine.Rendering.GraphicsDeviceType.Vulkan : UnityEngine.Rendering.GraphicsDeviceType.Null;
 			Physics.GroundHeight = 32;
-			Paths.ConfigPath = Path.Combine(folder, "config");
-			Directory.CreateDirectory(Paths.ConfigPath);
-			File.WriteAllLines(Path.Combine(Paths.ConfigPath, "evreria.naturerevenge.cfg"), settings.Select(s => s.Split('.', 2)).SelectMany(s => new[] { "[" + s[0] + "]", s[1] }));
 			var world = new World();
-			world.Plugin = (Plugin)Chainloader.LoadPlugin(typeof(Plugin), typeof(Plugin).Assembly.Location);
+			if (!loaded)
+			{
+				Paths.ConfigPath = Path.Combine(folder, "config");
+				Directory.CreateDirectory(Paths.ConfigPath);
+				File.WriteAllLines(Path.Combine(Paths.ConfigPath, "evreria.naturerevenge.cfg"), settings.Select(s => s.Split('.', 2)).SelectMany(s => new[] { "[" + s[0] + "]", s[1] }));
+				loaded = (Plugin)Chainloader.LoadPlugin(typeof(Plugin), typeof(Plugin).Assembly.Location);
+			}
+			world.Plugin = loaded;
 			world.Host();
 			return world;
 		}

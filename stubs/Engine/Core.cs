@@ -38,7 +38,7 @@ namespace UnityEngine
 			if (!o) return;
 			if (o is GameObject g) g.Kill(); else if (o is Component c) c.gameObject.Remove(c); else o.destroyed = true;
 		}
-		public static void DontDestroyOnLoad(Object o) { }
+		public static void DontDestroyOnLoad(Object o) { GameObject g = o as GameObject ?? (o as Component)?.gameObject; if (g) g.kept = true; }
 
 		public static T Instantiate<T>(T original) where T : Object => (T)(Object)Clone(Go(original), null, false, null);
 		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)(Object)Clone(Go(original), parent, worldPositionStays, null);
@@ -103,6 +103,7 @@ namespace UnityEngine
 		internal readonly List<Component> components = new List<Component>();
 		public Transform transform { get; }
 		public int layer { get; set; }
+		internal bool kept;
 		public bool activeSelf { get; internal set; } = true;
 		public bool activeInHierarchy => activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 		public GameObject gameObject => this;
@@ -300,7 +301,7 @@ namespace UnityEngine
 		/// <summary>Destroys every object, as loading a new scene does.</summary>
 		public static void Clear()
 		{
-			foreach (GameObject g in objects.ToArray()) if (g.transform.parent is null) g.Kill();
+			foreach (GameObject g in objects.ToArray()) if (g.transform.parent is null && !g.kept) g.Kill();
 			pending.Clear(); Errors.Clear();
 		}
 	}

@@ -65,7 +65,7 @@ namespace BepInEx.Bootstrap
 		/// <summary>Adds the plug-in class to the loader's object, which wakes it.</summary>
 		public static BaseUnityPlugin LoadPlugin(Type type, string assemblyLocation)
 		{
-			if (!manager) manager = new GameObject("BepInEx_Manager");
+			if (!manager) { manager = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(manager); }
 			location = assemblyLocation;
 			try { return (BaseUnityPlugin)manager.AddComponent(type); }
 			finally { location = null; }
