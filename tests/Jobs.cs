@@ -14,9 +14,9 @@ namespace NatureRevenge.Tests
 	{
 		static readonly string Folder = Path.Combine(Path.GetTempPath(), "nature-tests");
 
-		static World Start()
+		static World Start(bool graphics = false)
 		{
-			World world = World.Start(Folder, false);
+			World world = World.Start(Folder, graphics);
 			Plugin.Fast.Value = false; Plugin.Chance.Value = 0; Plugin.MinHarvest.Value = 25; Plugin.MaxHarvest.Value = 35;
 			File.Delete(Path.Combine(BepInEx.Paths.ConfigPath, "BR-HarvestWrath-424242.txt"));
 			world.Run(.2f);
@@ -74,6 +74,17 @@ namespace NatureRevenge.Tests
 			world.Run(.2f);
 			Assert.DoesNotContain(Engine.Objects, g => g.name == "BR_MiniMykorr(Clone)");
 			Assert.Equal(new[] { "Mini Mykorr: I demand a throne!", "Mini Mykorr: Fine. Back into the dirt!" }, world.Hud.m_shown.Select(m => m.Item2).TakeLast(2));
+		}
+	
+		[Fact]
+		public void WithGraphicsTheRigsAreBuiltFromThePlaceholderAssets()
+		{
+			World world = Start(graphics: true);
+			Plugin.Fast.Value = true;
+			for (int i = 0; i < 5; i++) world.Pick();
+			world.Run(6);
+			Assert.All(world.Creatures, c => Assert.NotEmpty(c.GetComponentsInChildren<SkinnedMeshRenderer>()));
+			Assert.DoesNotContain(BepInEx.Bootstrap.Chainloader.Logs["evreria.naturerevenge"].Lines, l => l.StartsWith("[Error"));
 		}
 	}
 }
