@@ -5,6 +5,7 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using EvreRia.Nature;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Example
@@ -20,6 +21,12 @@ namespace Example
 		public ZNetScene Scene { get; private set; }
 		public MessageHud Hud { get; private set; }
 		public List<Pickable> Pickables { get; } = new List<Pickable>();
+		public List<TreeBase> Trees { get; } = new List<TreeBase>();
+		/// <summary>Every distinct text the GUI drew while running, and each skill a creature began.</summary>
+		public List<string> Shown { get; } = new List<string>();
+		public List<string> Skills { get; } = new List<string>();
+		readonly Dictionary<ZDO, int> seeds = new Dictionary<ZDO, int>();
+		Pickable last;
 		GameObject prefabs;
 		static Plugin loaded;
 
@@ -77,12 +84,20 @@ namespace Example
 			Make("Visual", go.transform, v => { Add<MeshFilter>(v); Add<MeshRenderer>(v); });
 		});
 
+		GameObject Tree(string name) => Make(name, prefabs.transform, go =>
+		{
+			go.layer = LayerMask.NameToLayer("static_solid");
+			Add<TreeBase>(go);
+			Add<CapsuleCollider>(go, c => { c.radius = .4f; c.height = 8; c.center = Vector3.up * 4; });
+			Make("Leaves", go.transform, v => { Add<MeshFilter>(v); Add<MeshRenderer>(v); });
+		});
+
 		void Host()
 		{
 			prefabs = new GameObject("Prefabs");
 			prefabs.SetActive(false);
 			GameObject mushroom = Item("Mushroom", 15, 50), yellow = Item("MushroomYellow", 10, 50), wood = Item("Wood", 0, 50);
-			var all = new List<GameObject> { mushroom, yellow, wood, Plant("Pickable_Mushroom", mushroom), Plant("Pickable_Mushroom_yellow", yellow),
+			var all = new List<GameObject> { mushroom, yellow, wood, Plant("Pickable_Mushroom", mushroom), Plant("Pickable_Mushroom_yellow", yellow), Plant("Pickable_Branch", wood),
 				Creature<Humanoid>("Troll", 600, 4), Creature<Humanoid>("Greyling", 20, 1), Creature<Player>("Player", 100, 1.8f) };
 			Make("_NetSceneRoot", null, go =>
 			{
@@ -98,22 +113,43 @@ namespace Example
 			Player = UnityEngine.Object.Instantiate(Scene.GetPrefab("Player"), new Vector3(0, Physics.GroundHeight, 0), Quaternion.identity).GetComponent<Player>();
 			Player.GetComponent<ZNetView>().GetZDO().Set("playerID", 77L);
 			Player.m_localPlayer = Player;
-			for (int i = 0; i < 40; i++)
-				Pickables.Add(UnityEngine.Object.Instantiate(Scene.GetPrefab(i % 2 == 0 ? "Pickable_Mushroom" : "Pickable_Mushroom_yellow"), new Vector3(i % 3 - 1, Physics.GroundHeight, 1 + i % 2), Quaternion.identity).GetComponent<Pickable>());
+			for (int i = 0; i < 42; i++)
+				Pickables.Add(UnityEngine.Object.Instantiate(Scene.GetPrefab(i >= 40 ? "Pickable_Branch" : i % 2 == 0 ? "Pickable_Mushroom" : "Pickable_Mushroom_yellow"), new Vector3(i % 3 - 1, Physics.GroundHeight, 1 + i % 2), Quaternion.identity).GetComponent<Pickable>());
+			GameObject tree = Tree("Beech1");
+			for (int i = 0; i < 12; i++)
+				Trees.Add(UnityEngine.Object.Instantiate(tree, Quaternion.Euler(0, i * 30, 0) * Vector3.forward * 9 + Vector3.up * Physics.GroundHeight, Quaternion.identity).GetComponent<TreeBase>());
 		}
 
 		/// <summary>Runs frames of 50 ms for the given seconds.</summary>
 		public void Run(float seconds)
 		{
-			for (float t = 0; t < seconds; t += .05f) Engine.Step(.05f);
+			for (float t = 0; t < seconds; t += .05f)
+			{
+				Engine.Step(.05f);
+				Shown.AddRange(GUI.Drawn.Where(text => !string.IsNullOrEmpty(text) && !Shown.Contains(text)));
+				foreach (Brain brain in Engine.Objects.Select(g => g.GetComponent<Brain>()).Where(b => b && b.Valid))
+				{
+					ZDO zdo = brain.Data;
+					if (zdo.GetInt("br_seed") != 0 && seeds.TryGetValue(zdo, out int seed) && seed != zdo.GetInt("br_seed")) Skills.Add(brain.unit.m_name + ": " + zdo.GetInt("br_skill"));
+					seeds[zdo] = zdo.GetInt("br_seed");
+				}
+			}
 		}
-		/// <summary>The player picks the next unpicked plant and takes what it drops.</summary>
-		public void Pick()
+		/// <summary>The player picks the next unpicked plant of the kind and takes what it drops.</summary>
+		public void Pick(string kind = "Pickable_Mushroom") => Pick(Pickables.First(p => p && p.name.StartsWith(kind) && !p.GetComponent<ZNetView>().GetZDO().GetBool("picked")));
+		void Pick(Pickable plant)
 		{
-			Pickable plant = Pickables.First(p => p && !p.GetComponent<ZNetView>().GetZDO().GetBool("picked"));
+			last = plant;
 			plant.Interact(Player);
-			Engine.Step(.05f);
+			Run(.05f);
 			Gather();
+		}
+		/// <summary>The last picked plant grows back at once and is picked again.</summary>
+		public void Repeat()
+		{
+			AccessTools.Field(typeof(Pickable), "m_picked").SetValue(last, false);
+			last.GetComponent<ZNetView>().GetZDO().Set("picked", false);
+			Pick(last);
 		}
 		/// <summary>The player takes every item lying within 4 m.</summary>
 		public void Gather()
