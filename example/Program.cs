@@ -5,8 +5,7 @@ using Example;
 using UnityEngine;
 
 // Arguments: [pick N] [branch] [repeat] [run SECONDS] [hit DAMAGE] [move X Z] [use ITEM] [headless]
-// [Section.Key=value ...],
-// carried out in order after the world starts.
+// [Section.Key=value ...], carried out in order after the world starts.
 string folder = Path.Combine(Path.GetTempPath(), "nature-example");
 bool graphics = !args.Contains("headless");
 World world = World.Start(folder, graphics, args.Where(a => a.Contains('=')).ToArray());
@@ -30,6 +29,5 @@ Console.WriteLine("Messages: " + string.Join(" | ", world.Hud.m_shown.Select(m =
 Console.WriteLine("Shown: " + string.Join(" | ", world.Shown));
 Console.WriteLine("Skills: " + string.Join(", ", world.Skills));
 Console.WriteLine("Trees standing: " + world.Trees.Count(t => t.GetComponent<Collider>().enabled) + " of " + world.Trees.Count);
-string saved = Path.Combine(BepInEx.Paths.ConfigPath, "BR-HarvestWrath-424242.txt");
-Console.WriteLine("Saved: " + (File.Exists(saved) ? File.ReadAllText(saved) : "none"));
+Console.WriteLine("Saved: " + (File.Exists(World.Saved) ? File.ReadAllText(World.Saved) : "none"));
 foreach (Exception e in Engine.Errors) Console.WriteLine("Error: " + e.Message);

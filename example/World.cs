@@ -29,6 +29,9 @@ namespace Example
 		Pickable last;
 		GameObject prefabs;
 		static Plugin loaded;
+		const long WorldUid = 424242;
+		/// <summary>The plug-in's harvest file for this world.</summary>
+		public static string Saved => Path.Combine(Paths.ConfigPath, "BR-HarvestWrath-" + WorldUid + ".txt");
 
 		/// <summary>The loader loads the plug-in once per process; settings are lines
 		/// "Section.Key=value" written to its config before that.</summary>
@@ -103,7 +106,7 @@ namespace Example
 			{
 				new ZDOMan(1001);
 				new ZRoutedRpc(true);
-				Add<ZNet>(go, n => n.m_worldUID = 424242);
+				Add<ZNet>(go, n => n.m_worldUID = WorldUid);
 				Add<ObjectDB>(go, db => db.m_items = new List<GameObject> { mushroom, yellow, wood });
 				Scene = Add<ZNetScene>(go, s => s.m_prefabs = all);
 				Hud = Add<MessageHud>(go);

@@ -42,7 +42,7 @@ namespace NatureRevenge.Tests
 		public void ASporelingChasesAndBitesThePlayer()
 		{
 			var world = Setup.Start();
-			Character sporeling = Setup.Spawn(world, false, new Vector3(0, 32, 6));
+			Setup.Spawn(world, false, new Vector3(0, 32, 6));
 			world.Run(5);
 			Assert.Contains("Sporeling: 7", world.Skills);
 			Assert.True(world.Player.GetHealth() < 100);

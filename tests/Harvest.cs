@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using EvreRia.Nature;
+using Example;
 using HarmonyLib;
 using Xunit;
 
@@ -9,7 +10,7 @@ namespace NatureRevenge.Tests
 {
 	public class Harvest
 	{
-		static string[] Saved => File.ReadAllText(Setup.Saved).Split('|');
+		static string[] Saved => File.ReadAllText(World.Saved).Split('|');
 
 		[Fact]
 		public void PicksRaiseTheWrathAndSummonTheBoss()
@@ -40,7 +41,7 @@ namespace NatureRevenge.Tests
 		{
 			var world = Setup.Start();
 			world.Pick("Pickable_Branch");
-			Assert.False(File.Exists(Setup.Saved));
+			Assert.False(File.Exists(World.Saved));
 			Plugin.Extra.Value = "wood";
 			AccessTools.Method(typeof(ZNetScene), "Awake").Invoke(world.Scene, null);
 			world.Pick("Pickable_Branch");
@@ -55,7 +56,7 @@ namespace NatureRevenge.Tests
 			world.Pick();
 			Assert.Equal(new[] { "4", "10" }, Saved.Take(2));
 			world = Setup.Start(saved: "3|10|" + (now - 300) + "|1001|MushroomYellow");
-			Assert.Equal("0|0|0|0|", File.ReadAllText(Setup.Saved));
+			Assert.Equal("0|0|0|0|", File.ReadAllText(World.Saved));
 			world.Pick();
 			Assert.Equal("1", Saved[0]);
 			Assert.InRange(int.Parse(Saved[1]), 25, 35);

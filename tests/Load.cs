@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
 using EvreRia.Nature;
+using Example;
 using HarmonyLib;
 using Xunit;
 
@@ -59,11 +60,11 @@ namespace NatureRevenge.Tests
 		public void ShutdownSavesProgressThatAFailedWriteLeftPending()
 		{
 			var world = Setup.Start();
-			Directory.CreateDirectory(Setup.Saved);
+			Directory.CreateDirectory(World.Saved);
 			world.Pick();
-			Directory.Delete(Setup.Saved);
+			Directory.Delete(World.Saved);
 			ZNet.instance.Shutdown();
-			Assert.StartsWith("1|", File.ReadAllText(Setup.Saved));
+			Assert.StartsWith("1|", File.ReadAllText(World.Saved));
 		}
 	}
 }

@@ -13,14 +13,13 @@ namespace NatureRevenge.Tests
 	static class Setup
 	{
 		static readonly string Folder = Path.Combine(Path.GetTempPath(), "nature-tests");
-		internal static string Saved => Path.Combine(BepInEx.Paths.ConfigPath, "BR-HarvestWrath-424242.txt");
 
 		internal static World Start(bool graphics = false, string saved = null)
 		{
 			if (Plugin.Extra != null) Plugin.Extra.Value = "";
 			World world = World.Start(Folder, graphics);
 			Plugin.Fast.Value = false; Plugin.TrialTest.Value = false; Plugin.Chance.Value = 0; Plugin.MinHarvest.Value = 25; Plugin.MaxHarvest.Value = 35;
-			if (saved == null) File.Delete(Saved); else File.WriteAllText(Saved, saved);
+			if (saved == null) File.Delete(World.Saved); else File.WriteAllText(World.Saved, saved);
 			world.Run(.2f);
 			return world;
 		}

@@ -81,7 +81,6 @@ public class Inventory
 	{
 		if (--item.m_stack <= 0) items.Remove(item);
 	}
-	public int CountItems(string name) => items.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
 }
 
 /// <summary>One grid of slots on the inventory screen.</summary>

@@ -208,17 +208,16 @@ public class ZRoutedRpc
 	public const long Everybody = 0;
 	public static ZRoutedRpc instance { get; private set; }
 	readonly Dictionary<int, Action<long, ZPackage>> handlers = new Dictionary<int, Action<long, ZPackage>>();
-	/// <summary>Calls that were routed to a peer outside this process: target, method.</summary>
-	public readonly List<(long, string)> Sent = new List<(long, string)>();
 
 	public ZRoutedRpc(bool server) => instance = this;
 	public void Register<T>(string name, Action<long, T> handler) where T : ZPackage => handlers[name.GetStableHashCode()] = (sender, p) => handler(sender, (T)p);
-	/// <summary>A call to everybody or to this session runs here, on a fresh copy of the package.</summary>
+	/// <summary>A call to everybody or to this session runs here, on a fresh copy of the package;
+	/// one to a peer outside this process goes nowhere.</summary>
 	public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
 	{
 		ZPackage package = parameters.OfType<ZPackage>().Select(p => new ZPackage(p.GetArray())).FirstOrDefault() ?? new ZPackage();
 		long self = ZDOMan.GetSessionID();
-		if (targetPeerID != Everybody && targetPeerID != self) { Sent.Add((targetPeerID, methodName)); return; }
+		if (targetPeerID != Everybody && targetPeerID != self) return;
 		if (handlers.TryGetValue(methodName.GetStableHashCode(), out var handler)) handler(self, package);
 	}
 }
