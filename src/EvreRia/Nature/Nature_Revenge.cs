@@ -409,8 +409,8 @@ namespace EvreRia.Nature
 				Companion.Reset();
 				mushrooms.Clear(); recent.Clear(); lastLoot = ""; path = null; harvested = required = 0; lastHarvest = 0; save = tick = wait = 0; dirty = false; chosen = 0; stage = 0; display = 0;
 				WrathHud.Restore();
-				// Extra names are matched without regard to case.
-				HashSet<string> extra = new HashSet<string>(Extra.Value.Split(','), StringComparer.OrdinalIgnoreCase);
+				// Extra names are trimmed and matched without regard to case.
+				HashSet<string> extra = new HashSet<string>(Array.ConvertAll(Extra.Value.Split(','), n => n.Trim()), StringComparer.OrdinalIgnoreCase);
 				FieldInfo itemField = AccessTools.Field(typeof(Pickable), "m_itemPrefab");
 				foreach (GameObject prefab in __instance.m_prefabs)
 				{
