@@ -889,7 +889,7 @@ namespace EvreRia.Nature
       float bob = (boss ? 0.008f : 0.018f) * Mathf.Abs(walk);
       body.localScale = size * folded * Vector3.one;
       // During the first 0.95 s of age the body rises from 1.05 * size below its place to it.
-      body.localPosition = Vector3.up * size * (bob - crouch + lunge * 0.24f - 1.05f * (1f - Smooth(0f, 0.95f, age))) + Vector3.forward * (lunge * 0.34f);
+      body.localPosition = Vector3.up * size * (bob - crouch + lunge * 0.24f - 1.05f * (1f - Smooth(0f, 0.95f, age))) + Vector3.forward * (lunge * 0.34f * size);
       Quaternion trunk = Quaternion.Euler(pitch + pace * 4f + hurt * 7f, twist + walk * 4f + turn * 0.045f, walk * 2f - turn * 0.027f);
       Vector3 root = pivots[0] + Vector3.up * (0.006f * breath) + Vector3.right * (boss ? 0.018f * walk : 0f);
       Joint(0, root, trunk);
