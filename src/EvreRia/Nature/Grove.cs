@@ -94,6 +94,9 @@ namespace EvreRia.Nature {
                     // standing.
                     if (t && Vector3.Distance(t.transform.position, p) < 0.36f) Hide(t);
                 }
+                // A tree another Grove already hid has its colliders off, so the sphere misses it;
+                // it is found in the shared table instead.
+                foreach (TreeBase t in removed.Keys) if (t && Vector3.Distance(t.transform.position, p) < 0.36f) Hide(t);
             }
         }
 
