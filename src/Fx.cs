@@ -1,8 +1,8 @@
 /*
  * Builds each fight effect from a pooled Cloud: the static methods fetch one through Get, which
  * places it and sets its lifetime and tint, then call its emitters and Play to lay out particles
- * and sound. Every Cloud owns a world-space particle system and a 3D audio source, and all of them
- * share one glow material built on first use. A Cloud's Update drives its timed parts: the comet
+ * and sound. Every Cloud owns a world-space particle system and two 3D audio sources, and all of
+ * them share one glow material built on first use. A Cloud's Update drives its timed parts: the comet
  * trail, the rising root, the fading light and the arc. Once its life plus 0.35 s has passed and
  * its audio is silent, the Cloud disables itself and hands itself back through Release. Sample
  * files are read once per index and cached.
@@ -110,7 +110,7 @@ using UnityEngine; namespace EvreRia.Nature { internal static class Fx {
 /// life is the effect length and time the seconds since Begin. start is the arc offset; destination
 /// and previous drive the comet trail.
 /// </summary>
-public sealed class Cloud : MonoBehaviour{ParticleSystem ps;AudioSource audio3;Light lamp;float life,time;Color tint;bool arc,comet;Vector3 start,destination,previous;Transform growth;float growthSize;
+public sealed class Cloud : MonoBehaviour{ParticleSystem ps;AudioSource audio3,echo;Light lamp;float life,time;Color tint;bool arc,comet;Vector3 start,destination,previous;Transform growth;float growthSize;
  /// <summary>
  /// World simulation space leaves particles where they were emitted. Emission and shape are off, so
  /// particles come only from explicit Emit calls, capped at 680.
@@ -120,13 +120,15 @@ public sealed class Cloud : MonoBehaviour{ParticleSystem ps;AudioSource audio3;L
  // The colour multiplies each particle's start colour: white fading to brown, with alpha holding
  // at 0.85 until 55% of the lifetime and reaching 0 at the end.
  Gradient g=new Gradient();g.SetKeys(new[]{new GradientColorKey(Color.white,0),new GradientColorKey(new Color(.49f,.31f,.17f),1)},new[]{new GradientAlphaKey(1,0),new GradientAlphaKey(.85f,.55f),new GradientAlphaKey(0,1)});color.color=new ParticleSystem.MinMaxGradient(g);GetComponent<ParticleSystemRenderer>().sharedMaterial=m;
- // Volume falls off linearly from 3 to 42 units.
- audio3=gameObject.AddComponent<AudioSource>();audio3.spatialBlend=1;audio3.minDistance=3;audio3.maxDistance=42;audio3.rolloffMode=AudioRolloffMode.Linear;}
+ // Volume falls off linearly from 3 to 42 units. echo, set up the same, takes a second clip so the
+ // first keeps its pitch.
+ audio3=gameObject.AddComponent<AudioSource>();audio3.spatialBlend=1;audio3.minDistance=3;audio3.maxDistance=42;audio3.rolloffMode=AudioRolloffMode.Linear;
+ echo=gameObject.AddComponent<AudioSource>();echo.spatialBlend=1;echo.minDistance=3;echo.maxDistance=42;echo.rolloffMode=AudioRolloffMode.Linear;}
  /// <summary>
  /// Resets the timer and flags and hides any root left from a previous use.
  /// </summary>
  internal void Begin(Vector3 p,float duration,Color col){gameObject.SetActive(true);transform.position=p;life=duration;time=0;tint=col;arc=comet=false;if(growth)growth.gameObject.SetActive(false);ps.Play();}
- internal void Play(AudioClip clip,float volume,float pitch){audio3.pitch=pitch;audio3.PlayOneShot(clip,volume);}
+ internal void Play(AudioClip clip,float volume,float pitch){AudioSource source=audio3.isPlaying?echo:audio3;source.pitch=pitch;source.PlayOneShot(clip,volume);}
  /// <summary>
  /// The light is added on first use and kept. Update fades it by 6 per second, reaching 0 at 0.4 s,
  /// then disables it.
@@ -204,4 +206,4 @@ public sealed class Cloud : MonoBehaviour{ParticleSystem ps;AudioSource audio3;L
  // cloud under a lift of 18u(1-u), which peaks at 4.5.
  if(arc&&time<life){float u=Mathf.Clamp01(1-(life-time)/1.48f);Vector3 p=start*(1-u)+Vector3.up*(18*u*(1-u));ParticleSystem.EmitParams e=new ParticleSystem.EmitParams{position=transform.position+p,velocity=Vector3.zero,startSize=.61f,startColor=tint,startLifetime=.18f};ps.Emit(e,1);}
  // Waiting for the audio to stop keeps one-shots from being cut when the object is disabled.
- if(time>life+.35f&&!audio3.isPlaying){ps.Stop(true,ParticleSystemStopBehavior.StopEmittingAndClear);gameObject.SetActive(false);Fx.Release(this);}}}}
+ if(time>life+.35f&&!audio3.isPlaying&&!echo.isPlaying){ps.Stop(true,ParticleSystemStopBehavior.StopEmittingAndClear);gameObject.SetActive(false);Fx.Release(this);}}}}
