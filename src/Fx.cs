@@ -122,8 +122,7 @@ public sealed class Cloud : MonoBehaviour{ParticleSystem ps;AudioSource audio3,e
  Gradient g=new Gradient();g.SetKeys(new[]{new GradientColorKey(Color.white,0),new GradientColorKey(new Color(.49f,.31f,.17f),1)},new[]{new GradientAlphaKey(1,0),new GradientAlphaKey(.85f,.55f),new GradientAlphaKey(0,1)});color.color=new ParticleSystem.MinMaxGradient(g);GetComponent<ParticleSystemRenderer>().sharedMaterial=m;
  // Volume falls off linearly from 3 to 42 units. echo, set up the same, takes a second clip so the
  // first keeps its pitch.
- audio3=gameObject.AddComponent<AudioSource>();audio3.spatialBlend=1;audio3.minDistance=3;audio3.maxDistance=42;audio3.rolloffMode=AudioRolloffMode.Linear;
- echo=gameObject.AddComponent<AudioSource>();echo.spatialBlend=1;echo.minDistance=3;echo.maxDistance=42;echo.rolloffMode=AudioRolloffMode.Linear;}
+ audio3=gameObject.AddComponent<AudioSource>();echo=gameObject.AddComponent<AudioSource>();foreach(AudioSource a in new[]{audio3,echo}){a.spatialBlend=1;a.minDistance=3;a.maxDistance=42;a.rolloffMode=AudioRolloffMode.Linear;}}
  /// <summary>
  /// Resets the timer and flags and hides any root left from a previous use.
  /// </summary>
