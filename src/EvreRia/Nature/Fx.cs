@@ -81,7 +81,7 @@ using UnityEngine; namespace EvreRia.Nature { internal static class Fx {
  internal static void Charge(Vector3 p,int id,float life,Vector3 dir){Cloud c=Get(p,life,id==6?purple:green);c.Ring(id==1?6:id==6?4:id==7?1.3f:2.1f,0);if(id!=7){c.Tendrils(2.2f,18,life,1.15f);Cloud welling=Get(p,life,id==6?purple:id==4?gold:green);for(int i=0;i<96;i++){float u=i/96f;Vector3 direction=Quaternion.Euler(0,u*1080,0)*Vector3.forward;float radius=2.35f;Vector3 velocity=(Vector3.up*(3.4f-u*1.35f)-direction*radius)/Mathf.Max(life,.35f);welling.Dot(direction*radius+Vector3.up*(u*1.65f),.22f,velocity);}}
  // Sound by id: 7 uses index 1, 6 and 9 use 7, others use 3. Id 2 adds two rows of ten dots at
  // ±45° from dir, spaced by dir's length.
- c.Play(Sound(id==7?1:id==6||id==9?7:3),id==7?.18f:.58f,1);c.Emit(id==7?13:76,1,.32f,Vector3.up*(id==7?.6f:3));if(id==2)for(int side=-1;side<=1;side+=2)for(int i=1;i<=10;i++)c.Dot(Quaternion.Euler(0,45*side,0)*dir*i,.27f,UnityEngine.Vector3.zero);}
+ c.Play(Sound(id==7?1:id==6||id==9?7:3),id==7?.18f:.58f,1);c.Emit(id==7?13:76,1,.32f,Vector3.up*(id==7?.6f:3));if(id==2)for(int side=-1;side<=1;side+=2)for(int i=1;i<=10;i++)c.Dot(Quaternion.Euler(0,45*side,0)*dir*i,.27f,Vector3.zero);}
  /// <summary>
  /// Launch only arms the trail; Update draws it over the cloud's life.
  /// </summary>
@@ -103,14 +103,14 @@ using UnityEngine; namespace EvreRia.Nature { internal static class Fx {
  // 2.7u and thin from 0.55 to 0.1. At u=0.5 the reach is about 0.62 and the height 1.35.
  if(id==5||id==3||id==9)for(int seed=0;seed<6;seed++){Vector3 d=Quaternion.Euler(0,seed*60,0)*Vector3.forward;for(int i=0;i<20;i++){float u=i/20f;c.Dot(d*(1-u*u+.13f*Mathf.Sin(u*9))+Vector3.up*u*2.7f,.45f*(1-u)+.1f,Vector3.up*.25f);}}}
  // Sound index by id: 7 uses 1, 8 uses 9, 6 uses 8, 4 uses 6, 2 uses 5, 1 uses 2, others use 4.
- if(id==1||id==6||id==8||id==10)c.Flash();int warning=id==7?1:id==8?9:id==6?8:id==4?6:id==2?5:id==1?2:4;c.Play(Sound(warning),id==2||id==4||id==9?.32f:id==7?.22f:.71f,UnityEngine.Random.Range(.92f,1.08f));
+ if(id==1||id==6||id==8||id==10)c.Flash();int sound=id==7?1:id==8?9:id==6?8:id==4?6:id==2?5:id==1?2:4;c.Play(Sound(sound),id==2||id==4||id==9?.32f:id==7?.22f:.71f,UnityEngine.Random.Range(.92f,1.08f));
  if(id==1||id==5||id==6||id==8){AudioClip native=NativeSound.Pick(id==1||id==6?1:2);if(native)c.Play(native,.22f,.92f);}}
 }
 /// <summary>
 /// life is the effect length and time the seconds since Begin. start is the arc offset; destination
 /// and previous drive the comet trail.
 /// </summary>
-public sealed class Cloud : MonoBehaviour{ParticleSystem ps;AudioSource audio3,echo;Light lamp;float life,time;Color tint;bool arc,comet;Vector3 start,destination,previous;Transform growth;float growthSize;
+public sealed class Cloud : MonoBehaviour{ParticleSystem ps;AudioSource speaker,echo;Light lamp;float life,time;Color tint;bool arc,comet;Vector3 start,destination,previous;Transform growth;float growthSize;
  /// <summary>
  /// World simulation space leaves particles where they were emitted. Emission and shape are off, so
  /// particles come only from explicit Emit calls, capped at 680.
@@ -122,12 +122,12 @@ public sealed class Cloud : MonoBehaviour{ParticleSystem ps;AudioSource audio3,e
  Gradient g=new Gradient();g.SetKeys(new[]{new GradientColorKey(Color.white,0),new GradientColorKey(new Color(.49f,.31f,.17f),1)},new[]{new GradientAlphaKey(1,0),new GradientAlphaKey(.85f,.55f),new GradientAlphaKey(0,1)});color.color=new ParticleSystem.MinMaxGradient(g);GetComponent<ParticleSystemRenderer>().sharedMaterial=m;
  // Volume falls off linearly from 3 to 42 units. echo, set up the same, takes a second clip so the
  // first keeps its pitch.
- audio3=gameObject.AddComponent<AudioSource>();echo=gameObject.AddComponent<AudioSource>();foreach(AudioSource a in new[]{audio3,echo}){a.spatialBlend=1;a.minDistance=3;a.maxDistance=42;a.rolloffMode=AudioRolloffMode.Linear;}}
+ speaker=gameObject.AddComponent<AudioSource>();echo=gameObject.AddComponent<AudioSource>();foreach(AudioSource a in new[]{speaker,echo}){a.spatialBlend=1;a.minDistance=3;a.maxDistance=42;a.rolloffMode=AudioRolloffMode.Linear;}}
  /// <summary>
  /// Resets the timer and flags and hides any root left from a previous use.
  /// </summary>
  internal void Begin(Vector3 p,float duration,Color col){gameObject.SetActive(true);transform.position=p;life=duration;time=0;tint=col;arc=comet=false;if(growth)growth.gameObject.SetActive(false);ps.Play();}
- internal void Play(AudioClip clip,float volume,float pitch){AudioSource source=audio3.isPlaying?echo:audio3;source.pitch=pitch;source.PlayOneShot(clip,volume);}
+ internal void Play(AudioClip clip,float volume,float pitch){AudioSource source=speaker.isPlaying?echo:speaker;source.pitch=pitch;source.PlayOneShot(clip,volume);}
  /// <summary>
  /// The light is added on first use and kept. Update fades it by 6 per second, reaching 0 at 0.4 s,
  /// then disables it.
@@ -205,4 +205,4 @@ public sealed class Cloud : MonoBehaviour{ParticleSystem ps;AudioSource audio3,e
  // cloud under a lift of 18u(1-u), which peaks at 4.5.
  if(arc&&time<life){float u=Mathf.Clamp01(1-(life-time)/1.48f);Vector3 p=start*(1-u)+Vector3.up*(18*u*(1-u));ParticleSystem.EmitParams e=new ParticleSystem.EmitParams{position=transform.position+p,velocity=Vector3.zero,startSize=.61f,startColor=tint,startLifetime=.18f};ps.Emit(e,1);}
  // Waiting for the audio to stop keeps one-shots from being cut when the object is disabled.
- if(time>life+.35f&&!audio3.isPlaying&&!echo.isPlaying){ps.Stop(true,ParticleSystemStopBehavior.StopEmittingAndClear);gameObject.SetActive(false);Fx.Release(this);}}}}
+ if(time>life+.35f&&!speaker.isPlaying&&!echo.isPlaying){ps.Stop(true,ParticleSystemStopBehavior.StopEmittingAndClear);gameObject.SetActive(false);Fx.Release(this);}}}}
