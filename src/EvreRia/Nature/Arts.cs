@@ -32,8 +32,8 @@ internal static class Arts {
     /// by range.
     /// </summary>
     internal static int Choose(Brain b, float d, int prev) {
-        float pos = b.unit.GetHealthPercentage();
-        if (pos <= .25f && !b.Data.GetBool("br_bloom", false)) {
+        float health = b.unit.GetHealthPercentage();
+        if (health <= .25f && !b.Data.GetBool("br_bloom", false)) {
             b.Data.Set("br_bloom", true);
             return 6;
         }
@@ -43,7 +43,7 @@ internal static class Arts {
             b.Data.Set("br_wall_next", (long)((Brain.Now + UnityEngine.Random.Range(30f, 40f)) * 1000));
             return 9;
         }
-        if (pos < .76f && Brain.Now > b.Data.GetLong("br_colony", 0) / 1000.0) {
+        if (health < .76f && Brain.Now > b.Data.GetLong("br_colony", 0) / 1000.0) {
             b.Data.Set("br_colony", (long)((Brain.Now + 33.0) * 1000));
             return 3;
         }
@@ -59,30 +59,30 @@ internal static class Arts {
         };
     }
 
-    static UnityEngine.Vector3 Point(Brain b, int id, int i) {
+    static Vector3 Point(Brain b, int id, int i) {
         ZDO d = b.Data;
-        UnityEngine.Vector3 aim = d.GetVec3("br_aim", b.Pos);
-        UnityEngine.Vector3 dir = d.GetVec3("br_dir", b.transform.forward);
+        Vector3 aim = d.GetVec3("br_aim", b.Pos);
+        Vector3 dir = d.GetVec3("br_dir", b.transform.forward);
         int seed = d.GetInt("br_seed", 0);
         // r is a fraction in [0,1) that depends only on seed and step, so repeated calls give the
         // same point.
-        float r = UnityEngine.Mathf.Repeat(UnityEngine.Mathf.Sin(seed % 997 + i * 74.71f) * 139.3f, 1f);
+        float r = Mathf.Repeat(Mathf.Sin(seed % 997 + i * 74.71f) * 139.3f, 1f);
         // Ids 3/4 spread points around aim 137.51° apart: id 3 at 3–6 m, and id 4 with step 0 at
         // aim and the rest at 1–7 m. Id 5 makes a line along dir that starts 1.65 behind aim. Id
         // 10 uses aim, then 2.65 left and right (Cross(up, dir) points right), each pushed .85
         // ahead. Id 9 uses k = 0, -1, 1, -2, 2… and places each point k*1.22 sideways and 5.6 -
         // .12*(k*1.22)² along dir. For example, k = ±2 gives ±2.44 sideways at 4.89 ahead.
         return id switch {
-            3 or 4 => aim + UnityEngine.Quaternion.Euler(0f, seed % 360 + i * 137.51f, 0f) * UnityEngine.Vector3.forward * (id == 3 ? 3f + r * 3f : i == 0 ? 0f : 1f + r * 6f),
+            3 or 4 => aim + Quaternion.Euler(0f, seed % 360 + i * 137.51f, 0f) * Vector3.forward * (id == 3 ? 3f + r * 3f : i == 0 ? 0f : 1f + r * 6f),
             5 => aim + dir * (i - 1) * 1.65f,
             7 => b.Pos + dir * .8f,
-            10 => aim + UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, dir) * (i switch { 1 => -2.65f, 0 => 0f, _ => 2.65f }) + dir * (i == 0 ? 0f : .85f),
-            9 => aim + dir * (5.6f - .12f * (float)(i == 0 ? 0 : (i + 1) / 2 * (i % 2 == 1 ? -1 : 1)) * 1.22f * (i == 0 ? 0 : (i + 1) / 2 * (i % 2 == 1 ? -1 : 1)) * 1.22f) + UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, dir) * ((i == 0 ? 0 : (i + 1) / 2 * (i % 2 == 1 ? -1 : 1)) * 1.22f),
+            10 => aim + Vector3.Cross(Vector3.up, dir) * (i switch { 1 => -2.65f, 0 => 0f, _ => 2.65f }) + dir * (i == 0 ? 0f : .85f),
+            9 => aim + dir * (5.6f - .12f * (i == 0 ? 0 : (i + 1) / 2 * (i % 2 == 1 ? -1 : 1)) * 1.22f * (i == 0 ? 0 : (i + 1) / 2 * (i % 2 == 1 ? -1 : 1)) * 1.22f) + Vector3.Cross(Vector3.up, dir) * ((i == 0 ? 0 : (i + 1) / 2 * (i % 2 == 1 ? -1 : 1)) * 1.22f),
             _ => b.Pos,
         };
     }
 
-    static bool Locate(Brain b, int id, int i, out UnityEngine.Vector3 p) {
+    static bool Locate(Brain b, int id, int i, out Vector3 p) {
         p = Point(b, id, i);
         // Ids 3, 4, 5, 9 and 10 count only if Brain.Ground succeeds on the point. Other ids always
         // succeed.
@@ -97,11 +97,11 @@ internal static class Arts {
         // The step counter advances before Locate, so a point that fails is skipped instead of
         // retried.
         d.Set("br_step", step + 1);
-        if (!Locate(b, id, step, out UnityEngine.Vector3 pos)) return;
+        if (!Locate(b, id, step, out Vector3 pos)) return;
         if (b.boss) {
             float clear = id == 3 ? 2.3f : id == 9 ? 1.75f : Radius(id, step);
             if (id == 2) {
-                UnityEngine.Vector3 endDir = d.GetVec3("br_dir", b.transform.forward);
+                Vector3 endDir = d.GetVec3("br_dir", b.transform.forward);
                 // Clears three circles along dir at 2.65, 5.3 and 7.95 with radii 1.65, 3.3 and
                 // 4.95.
                 for (int j = 1; j <= 3; j++) b.ClearTrees(b.Pos + endDir * (j * 2.65f), j * 1.65f);
@@ -109,35 +109,35 @@ internal static class Arts {
             else b.ClearTrees(pos, clear);
         }
         // A comet whose path from 3.5 above the boss is blocked by floor does nothing.
-        if (id == 10 && UnityEngine.Physics.Linecast(b.Pos + UnityEngine.Vector3.up * 3.5f, pos + UnityEngine.Vector3.up * .45f, Brain.FloorMask, UnityEngine.QueryTriggerInteraction.Ignore)) return;
+        if (id == 10 && Physics.Linecast(b.Pos + Vector3.up * 3.5f, pos + Vector3.up * .45f, Brain.FloorMask, QueryTriggerInteraction.Ignore)) return;
         // A colony step spawns a minion and deals no damage.
         if (id == 3) { Plugin.Spawn(false, pos, ""); return; }
         if (id == 9) {
-            UnityEngine.Vector3 facing = d.GetVec3("br_dir", b.transform.forward);
+            Vector3 facing = d.GetVec3("br_dir", b.transform.forward);
             // Spawns the wall only if its box overlaps no piece or static_solid collider.
-            if (!UnityEngine.Physics.CheckBox(pos + UnityEngine.Vector3.up * 1.3f, new UnityEngine.Vector3(.48f, 1.1f, .4f), UnityEngine.Quaternion.LookRotation(facing), UnityEngine.LayerMask.GetMask("piece", "static_solid"), UnityEngine.QueryTriggerInteraction.Ignore)) Wall.Spawn(pos, facing);
+            if (!Physics.CheckBox(pos + Vector3.up * 1.3f, new Vector3(.48f, 1.1f, .4f), Quaternion.LookRotation(facing), LayerMask.GetMask("piece", "static_solid"), QueryTriggerInteraction.Ignore)) Wall.Spawn(pos, facing);
             return;
         }
         // The bloom's third step also spawns five minions at the colony points.
         if (id == 6 && step == 2)
             for (int i = 0; i < 5; i++)
-                if (Locate(b, 3, i, out UnityEngine.Vector3 wild)) Plugin.Spawn(false, wild, "");
+                if (Locate(b, 3, i, out Vector3 wild)) Plugin.Spawn(false, wild, "");
         float radius = Radius(id, step);
         foreach (Player player in Player.GetAllPlayers()) {
             if (!player || player.IsDead()) continue;
-            UnityEngine.Vector3 delta = player.transform.position - pos;
+            Vector3 delta = player.transform.position - pos;
             // A player is hit only within the radius and within 3 vertically.
-            if (delta.magnitude > radius || UnityEngine.Mathf.Abs(delta.y) > 3f) continue;
+            if (delta.magnitude > radius || Mathf.Abs(delta.y) > 3f) continue;
             // Id 2 hits only inside a cone of about 45° either side of dir, since .71 is close to
             // cos 45°.
-            if (id == 2 && UnityEngine.Vector3.Dot(delta.normalized, d.GetVec3("br_dir", b.transform.forward)) < .71f) continue;
+            if (id == 2 && Vector3.Dot(delta.normalized, d.GetVec3("br_dir", b.transform.forward)) < .71f) continue;
             // The bloom hits a ring 3.8 wide. For example, step 2 (radius 12) hits players 8.2–12
             // away.
             if (id == 6 && delta.magnitude < radius - 3.8f) continue;
             // Floor geometry between the point and the player blocks the hit.
-            if (UnityEngine.Physics.Linecast(pos + UnityEngine.Vector3.up * .6f, player.transform.position + UnityEngine.Vector3.up, Brain.FloorMask, UnityEngine.QueryTriggerInteraction.Ignore)) continue;
+            if (Physics.Linecast(pos + Vector3.up * .6f, player.transform.position + Vector3.up, Brain.FloorMask, QueryTriggerInteraction.Ignore)) continue;
             HitData hit = new() {
-                m_point = player.transform.position + UnityEngine.Vector3.up * .6f,
+                m_point = player.transform.position + Vector3.up * .6f,
                 m_dir = delta.normalized,
                 m_pushForce = id == 5 ? 0f : id == 1 ? 20f : 3f,
                 m_damage = {
@@ -169,24 +169,24 @@ internal static class Arts {
                 Fx.Charge(b.Pos, id, delay[id] - t, b.Data.GetVec3("br_dir", b.transform.forward));
                 if (id == 10)
                     for (int i = 0; i < 3; i++)
-                        if (Locate(b, id, i, out UnityEngine.Vector3 cp)) Fx.Warn(b.Pos, cp, delay[id] + gap[id] * i - t, id);
+                        if (Locate(b, id, i, out Vector3 cp)) Fx.Warn(b.Pos, cp, delay[id] + gap[id] * i - t, id);
                 if (id is >= 3 and <= 5 or 9)
                     for (int i = 0; i < repeat[id]; i++) {
                         float at = delay[id] + i * gap[id] - t;
-                        if (Locate(b, id, i, out UnityEngine.Vector3 p)) Fx.Warn(b.Pos, p, at, id);
+                        if (Locate(b, id, i, out Vector3 p)) Fx.Warn(b.Pos, p, at, id);
                     }
             }
         }
         if (id == 10)
             while (r.shots < 3 && t >= 1.6f + r.shots * .55f) {
                 int i = r.shots++;
-                float be = delay[id] + i * gap[id] - t;
+                float left = delay[id] + i * gap[id] - t;
                 // Comets with under .04 s left are dropped, but still counted.
-                if (be > .04f && Locate(b, id, i, out UnityEngine.Vector3 m)) {
-                    UnityEngine.Vector3 from = r.Mouth;
-                    if (UnityEngine.Physics.Linecast(b.Pos + UnityEngine.Vector3.up * 3.5f, m + UnityEngine.Vector3.up * .45f, out UnityEngine.RaycastHit trace, Brain.FloorMask, UnityEngine.QueryTriggerInteraction.Ignore))
+                if (left > .04f && Locate(b, id, i, out Vector3 m)) {
+                    Vector3 from = r.Mouth;
+                    if (Physics.Linecast(b.Pos + Vector3.up * 3.5f, m + Vector3.up * .45f, out RaycastHit trace, Brain.FloorMask, QueryTriggerInteraction.Ignore))
                         m = trace.point;
-                    Fx.Comet(from, m, be);
+                    Fx.Comet(from, m, left);
                 }
             }
         // Resumes at the first step not yet shown. Setting r.step = i + 2 marks step i as done.
@@ -196,8 +196,8 @@ internal static class Arts {
             r.step = i + 2;
             // Steps found more than .35 s late are marked done without an effect. Id 9 has no
             // impact effect.
-            if (id != 9 && since < .35f && Locate(b, id, i, out UnityEngine.Vector3 at))
-                if (id == 10 && UnityEngine.Physics.Linecast(b.Pos + UnityEngine.Vector3.up * 3.5f, at + UnityEngine.Vector3.up * .45f, out UnityEngine.RaycastHit trace, Brain.FloorMask, UnityEngine.QueryTriggerInteraction.Ignore))
+            if (id != 9 && since < .35f && Locate(b, id, i, out Vector3 at))
+                if (id == 10 && Physics.Linecast(b.Pos + Vector3.up * 3.5f, at + Vector3.up * .45f, out RaycastHit trace, Brain.FloorMask, QueryTriggerInteraction.Ignore))
                     Fx.Burst(trace.point, 1f, 24);
                 else Fx.Impact(id == 2 ? r.Mouth : at, id, Radius(id, i), b.Data.GetVec3("br_dir", b.transform.forward));
         }
