@@ -172,13 +172,13 @@ public sealed class Brain : MonoBehaviour
             // Tree colliders are ignored because Erupt cuts the trees at the exit. Any other
             // static_solid collider in the capsule rejects the spot.
             var hits = Physics.OverlapCapsule(exit + Vector3.up * 1.6f, exit + Vector3.up * 4f, 1.4f, LayerMask.GetMask("static_solid"), QueryTriggerInteraction.Ignore);
-            bool blocked = false;
-            foreach (Collider h in hits) if (!h.GetComponentInParent<TreeBase>()) { blocked = true; break; }
-            if (blocked) continue;
+            bool obstructed = false;
+            foreach (Collider h in hits) if (!h.GetComponentInParent<TreeBase>()) { obstructed = true; break; }
+            if (obstructed) continue;
             // Setting br_skill to 0 cancels a running skill. The millisecond stamp in br_blip is
             // what Erupt and DigScale time the burrow from.
             ZDO data = Data; data.Set("br_skill", 0); data.Set("br_exit", exit); data.Set("br_moved", false); data.Set("br_blip", Ms(Now));
-            data.Set("br_dig", Ms(Now + UnityEngine.Random.Range(53f, 68f))); this.blocked = false; return true;
+            data.Set("br_dig", Ms(Now + UnityEngine.Random.Range(53f, 68f))); blocked = false; return true;
         }
         // After 14 failed spots, the boss retries in 6 s and blocked is reset so the stuck check
         // starts over.
@@ -326,11 +326,11 @@ public sealed class Brain : MonoBehaviour
         foreach (Player p in Player.GetAllPlayers())
         {
             if (!p || p.IsDead() || Mathf.Abs(p.transform.position.y - center.y) > 32f) continue;
-            float d2 = Flat(p.transform.position, center); if (d2 > Radius + .75f) continue; stand = true;
+            float fromCenter = Flat(p.transform.position, center); if (fromCenter > Radius + .75f) continue; stand = true;
             // Damage starts once the ring shrinks (age 8). It hits players within 15.75 m of the
             // centre who stand at or beyond safe. At safe 0 the hit is 75 poison and 5000 blunt
             // instead of 9 and 6.
-            if (rise && safe < Radius && d2 >= safe) Strike(this, p, safe == 0 ? 75 : 9, safe == 0 ? 5000 : 6);
+            if (rise && safe < Radius && fromCenter >= safe) Strike(this, p, safe == 0 ? 75 : 9, safe == 0 ? 5000 : 6);
         }
         // If no living player is inside 15.75 m for more than 4 s, the trial is lost.
         if (stand) emptySince = 0f; else if (emptySince == 0f) emptySince = Time.time; else if (Time.time - emptySince > 4f) EndTrial(false);
@@ -339,8 +339,8 @@ public sealed class Brain : MonoBehaviour
     {
         // A cached boss whose token has changed no longer owns this runner, so the search runs
         // again.
-        bool fromLoad = parentBoss && parentBoss.Token != id;
-        if (fromLoad) parentBoss = null;
+        bool stale = parentBoss && parentBoss.Token != id;
+        if (stale) parentBoss = null;
         if (!parentBoss) foreach (var candidate in bosses) if (candidate && candidate.Token == id) { parentBoss = candidate; break; }
         // A runner whose boss stays unfound for more than 4 s destroys itself.
         if (!parentBoss) { unit.SetMoveDir(Vector3.zero); if (missing == 0) missing = Time.time; if (Time.time - missing > 4) ZNetScene.instance.Destroy(gameObject); return; }
@@ -515,24 +515,24 @@ public sealed class Brain : MonoBehaviour
                 if ((gaze - d.GetVec3("br_gaze", Vector3.zero)).sqrMagnitude > .015f) d.Set("br_gaze", gaze);
             }
         }
-        // distance2 is the full 3D distance, taken before y is zeroed.
-        Vector3 to = point - Pos; float distance2 = to.magnitude; to.y = 0f;
+        // range is the full 3D distance, taken before y is zeroed.
+        Vector3 to = point - Pos; float range = to.magnitude; to.y = 0f;
         if (to.sqrMagnitude > .001f) Face(to.normalized);
-        if (boss && TryDig(target, distance2)) return;
+        if (boss && TryDig(target, range)) return;
         // When a skill is ready within 32 m, every 0.75 s the boss cuts trees around itself and
         // along the ray to the target.
-        if (boss && Time.time >= nextClear && now >= d.GetLong("br_next") / 1000.0 && distance2 < 32f)
+        if (boss && Time.time >= nextClear && now >= d.GetLong("br_next") / 1000.0 && range < 32f)
         {
             nextClear = Time.time + .75f; grove.Cut(Pos, 3.8f);
-            RaycastHit[] hits = Physics.RaycastAll(Pos + Vector3.up * 2f, to.normalized, Mathf.Min(distance2, 32f), FloorMask, QueryTriggerInteraction.Ignore);
+            RaycastHit[] hits = Physics.RaycastAll(Pos + Vector3.up * 2f, to.normalized, Mathf.Min(range, 32f), FloorMask, QueryTriggerInteraction.Ignore);
             foreach (RaycastHit hit in hits) if (hit.collider.GetComponentInParent<TreeBase>()) grove.Cut(hit.point, 2.1f);
         }
         // A skill starts when the cooldown is over, the target is within range (32 m for the boss,
         // 1.75 m for a minion) and the line to it is clear.
-        if (now >= d.GetLong("br_next") / 1000.0 && distance2 < (boss ? 32f : 1.75f) && !Physics.Linecast(Pos + Vector3.up * (boss ? 2 : .5f), point + Vector3.up, FloorMask, QueryTriggerInteraction.Ignore))
+        if (now >= d.GetLong("br_next") / 1000.0 && range < (boss ? 32f : 1.75f) && !Physics.Linecast(Pos + Vector3.up * (boss ? 2 : .5f), point + Vector3.up, FloorMask, QueryTriggerInteraction.Ignore))
         {
             // Minions always use skill 7.
-            int next = boss ? Arts.Choose(this, distance2, previous) : 7; previous = next;
+            int next = boss ? Arts.Choose(this, range, previous) : 7; previous = next;
             Vector3 aim = point; Vector3 fixedDir = to.sqrMagnitude > .001f ? to.normalized : transform.forward;
             if (next == 10) aim += Vector3.ClampMagnitude(targetVelocity * 1.25f, 5f);
             // Skill 10 aims up to 5 m ahead of the target's path. Skill 9 leads by 0.65 s when the
@@ -546,7 +546,7 @@ public sealed class Brain : MonoBehaviour
             d.Set("br_skill", next); unit.SetMoveDir(Vector3.zero); return;
         }
         // The creature closes in until 2.45 m (boss) or 1.05 m (minion) away.
-        if (distance2 > (boss ? 2.45f : 1.05f)) { if (move != null) { args[0] = Time.fixedDeltaTime; args[1] = point; args[2] = boss ? 2f : .8f; args[3] = !boss; move.Invoke(ai, args); } else unit.SetMoveDir(to.normalized); }
+        if (range > (boss ? 2.45f : 1.05f)) { if (move != null) { args[0] = Time.fixedDeltaTime; args[1] = point; args[2] = boss ? 2f : .8f; args[3] = !boss; move.Invoke(ai, args); } else unit.SetMoveDir(to.normalized); }
         else unit.SetMoveDir(Vector3.zero);
     }
     private void LateUpdate()
