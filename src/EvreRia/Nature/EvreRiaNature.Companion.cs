@@ -431,10 +431,10 @@ internal static class Companion
                 if (entry is ZDO candidate && candidate.GetPrefab() == Plugin.Hash(Pet) && candidate.GetLong("br_home_character", 0) == character) owned.Add(candidate);
             if (owned.Count > 0)
             {
-                var all_ok = true;
+                var allOk = true;
                 foreach (var z in owned)
-                    if (!Retire(z)) all_ok = false;
-                Send(sender, all_ok ? "Mini Mykorr: Fine. Back into the dirt!" : "Mini Mykorr: dismissal failed. See log.");
+                    if (!Retire(z)) allOk = false;
+                Send(sender, allOk ? "Mini Mykorr: Fine. Back into the dirt!" : "Mini Mykorr: dismissal failed. See log.");
                 return;
             }
             // The position is checked against the server-side player position with a 3.5 limit. A

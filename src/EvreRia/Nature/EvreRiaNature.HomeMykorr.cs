@@ -74,9 +74,9 @@ public sealed class HomeMykorr : MonoBehaviour
         }
         var zdo = view.GetZDO();
         var birth = zdo.GetLong("br_birth", 0);
-        // now is the age in seconds since birth, never negative. Without a birth value it is
+        // age is the seconds since birth, never negative. Without a birth value it is
         // Brain.Now.
-        var now = birth == 0 ? Brain.Now : Math.Max(0, Brain.Now - birth / 1000.0);
+        var age = birth == 0 ? Brain.Now : Math.Max(0, Brain.Now - birth / 1000.0);
         try
         {
             if (rig == null)
@@ -89,14 +89,14 @@ public sealed class HomeMykorr : MonoBehaviour
                 voice.maxDistance = 12f;
                 voice.rolloffMode = AudioRolloffMode.Linear;
             }
-            var phase = zdo.GetInt("br_home_seed", 1);
-            // Example: at age 8, home is 42, turn is 1 and cycle is 0, so the first line starts 8
+            var seed = zdo.GetInt("br_home_seed", 1);
+            // Example: at age 8, clock is 42, turn is 1 and cycle is 0, so the first line starts 8
             // s after placing. With seed 13 the line is (1 + 5 + 8) % 8 = 6. Speech happens only
             // in the first 5.5 s of each cycle and within 12 units.
-            var home = now + 34.0;
-            var turn = (long)(home / 42.0);
-            var cycle = home - turn * 42.0;
-            var assigned = (int)((turn % Lines.Length + phase % Lines.Length + Lines.Length) % Lines.Length);
+            var clock = age + 34.0;
+            var turn = (long)(clock / 42.0);
+            var cycle = clock - turn * 42.0;
+            var assigned = (int)((turn % Lines.Length + seed % Lines.Length + Lines.Length) % Lines.Length);
             var mouth = 0f;
             if (cycle < 5.5 && distance < 12f)
             {
@@ -119,11 +119,11 @@ public sealed class HomeMykorr : MonoBehaviour
             }
             rig.talk = mouth;
             rig.gaze = distance < 8f ? (player + Vector3.up * 1.35f - position - Vector3.up * .75f).normalized : Vector3.zero;
-            rig.Pose(0, 0f, (float)Math.Min(10.0, now), 1f, distance);
+            rig.Pose(0, 0f, (float)Math.Min(10.0, age), 1f, distance);
             // Camera.main is refreshed at most every 0.8 s.
             if (distance < 12f && Time.unscaledTime >= nextCamera)
             {
-                cam = UnityEngine.Camera.main;
+                cam = Camera.main;
                 nextCamera = Time.unscaledTime + 0.8f;
             }
         }
