@@ -235,27 +235,27 @@ namespace EvreRia.Nature {
     /// effects timed by Brain.Safe, and an IMGUI panel. The ring stays in the scene until Close.
     /// </summary>
     internal sealed class TrialView {
-        private const int N = 40;
-        private readonly UnityEngine.Vector3 center;
+        private const int Posts = 40;
+        private readonly Vector3 center;
         private float next;
-        private readonly UnityEngine.GameObject ring = new UnityEngine.GameObject("Mykorr • last circle");
-        private readonly UnityEngine.Transform[] caps = new UnityEngine.Transform[N];
+        private readonly GameObject ring = new GameObject("Mykorr • last circle");
+        private readonly Transform[] caps = new Transform[Posts];
         private int stage = -1; private int warning = -1;
-        internal TrialView(UnityEngine.Vector3 c) {
+        internal TrialView(Vector3 c) {
             center = c; ring.transform.position = c;
-            for (int i = 0; i < N; i++) {
-                UnityEngine.Quaternion rot = UnityEngine.Quaternion.Euler(0f, i * 360f / N, 0f);
+            for (int i = 0; i < Posts; i++) {
+                Quaternion rot = Quaternion.Euler(0f, i * 360f / Posts, 0f);
                 // Posts stand every 9 degrees on a 15-metre circle, dropped onto the ground by
                 // Brain.Floor, with their forward axis pointing away from the centre.
-                UnityEngine.Vector3 p = c + rot * UnityEngine.Vector3.forward * 15f; Brain.Floor(ref p);
-                UnityEngine.GameObject tree = new UnityEngine.GameObject("Palisade"); tree.transform.SetParent(ring.transform, false);
+                Vector3 p = c + rot * Vector3.forward * Brain.Radius; Brain.Floor(ref p);
+                GameObject tree = new GameObject("Palisade"); tree.transform.SetParent(ring.transform, false);
                 tree.transform.position = p; tree.transform.rotation = rot;
-                int layer = UnityEngine.LayerMask.NameToLayer("static_solid"); if (layer >= 0) tree.layer = layer;
+                int layer = LayerMask.NameToLayer("static_solid"); if (layer >= 0) tree.layer = layer;
                 // Neighbouring posts are about 2.36 m apart (2π × 15 / 40), so 2.68-wide boxes
                 // overlap with no gap. At 32 tall centred 3 up, each box spans 13 below to 19
                 // above its post.
-                var col = tree.AddComponent<UnityEngine.BoxCollider>(); col.size = new UnityEngine.Vector3(2.68f, 32f, 1.35f); col.center = UnityEngine.Vector3.up * 3f;
-                if (Plugin.Graphics) caps[i] = Wall.Mushroom(tree.transform, 5.7f + .48f * UnityEngine.Mathf.Sin(i * 2.7f));
+                var col = tree.AddComponent<BoxCollider>(); col.size = new Vector3(2.68f, 32f, 1.35f); col.center = Vector3.up * 3f;
+                if (Plugin.Graphics) caps[i] = Wall.Mushroom(tree.transform, 5.7f + .48f * Mathf.Sin(i * 2.7f));
             }
         }
         /// <summary>
@@ -267,21 +267,21 @@ namespace EvreRia.Nature {
             // Caps rise from 14 metres down in groups of five, 0.11 s apart, each over one second:
             // cap 4 starts at 0.44 s and is fully up at 1.44 s.
             if (age < 3f)
-                for (int i = 0; i < N; i++) if (caps[i]) caps[i].localPosition = UnityEngine.Vector3.down * (14f * (1f - UnityEngine.Mathf.SmoothStep(0f, 1f,
-                                         UnityEngine.Mathf.Clamp01(age - (i % 5) * .11f))));
-            if (UnityEngine.Time.time < next) return; next = UnityEngine.Time.time + .47f;
+                for (int i = 0; i < Posts; i++) if (caps[i]) caps[i].localPosition = Vector3.down * (14f * (1f - Mathf.SmoothStep(0f, 1f,
+                                         Mathf.Clamp01(age - (i % 5) * .11f))));
+            if (Time.time < next) return; next = Time.time + .47f;
             float radius = Brain.Safe(age);
             // A bell plays when the safe radius enters a new whole metre, flagged true when that
             // metre is 15.
-            if (stage != (int)radius) { stage = (int)radius; Fx.Bell(center, stage == 15); }
+            if (stage != (int)radius) { stage = (int)radius; Fx.Bell(center, stage == Brain.Radius); }
             // From age 2 a 6-second cycle runs, and in its last 1.45 s a warning front from 2 m
             // inside the radius out to the radius shows, at most once per whole-metre stage.
-            if (radius > 0f && age > 2f && UnityEngine.Mathf.Repeat(age - 2f, 6f) > 4.55f && warning != stage) {
-                warning = stage; Fx.Front(center, UnityEngine.Mathf.Max(0f, radius - 2f), radius, true);
+            if (radius > 0f && age > 2f && Mathf.Repeat(age - 2f, 6f) > 4.55f && warning != stage) {
+                warning = stage; Fx.Front(center, Mathf.Max(0f, radius - 2f), radius, true);
             }
             // The boundary front covers the safe radius out to the 15-metre wall, or a thin band
             // from 14.4 when the radius is 15 or more.
-            if (radius < 15f) Fx.Front(center, radius, 15f, false); else Fx.Front(center, 14.4f, 15f, false);
+            if (radius < Brain.Radius) Fx.Front(center, radius, Brain.Radius, false); else Fx.Front(center, 14.4f, Brain.Radius, false);
         }
         /// <summary>
         /// Destroy only takes effect at the end of the frame, so deactivating first removes the
@@ -295,17 +295,17 @@ namespace EvreRia.Nature {
         internal void Hud(float age, int left) {
             // The panel is 57% of the screen width, at most 490 pixels, and centred: on a
             // 1920-wide screen it starts at x = 715.
-            float w = UnityEngine.Mathf.Min(UnityEngine.Screen.width * .57f, 490f), x=(UnityEngine.Screen.width-w)*.5f, y=UnityEngine.Screen.height*.135f;
-            UnityEngine.Color old = UnityEngine.GUI.color; UnityEngine.GUI.color = new UnityEngine.Color(.055f,.036f,.013f,.94f);
-            UnityEngine.GUI.DrawTexture(new UnityEngine.Rect(x,y,w,54f), UnityEngine.Texture2D.whiteTexture);
-            var style = new UnityEngine.GUIStyle(UnityEngine.GUI.skin.label){alignment=UnityEngine.TextAnchor.MiddleCenter,fontStyle=UnityEngine.FontStyle.Bold,fontSize=16};
-            UnityEngine.GUI.color = new UnityEngine.Color(1f,.85f,.48f);
-            UnityEngine.GUI.Label(new UnityEngine.Rect(x,y,w,25f), "THE LAST CIRCLE    •    SPORELINGS   "+left+" / 10", style);
+            float w = Mathf.Min(Screen.width * .57f, 490f), x=(Screen.width-w)*.5f, y=Screen.height*.135f;
+            Color old = GUI.color; GUI.color = new Color(.055f,.036f,.013f,.94f);
+            GUI.DrawTexture(new Rect(x,y,w,54f), Texture2D.whiteTexture);
+            var style = new GUIStyle(GUI.skin.label){alignment=TextAnchor.MiddleCenter,fontStyle=FontStyle.Bold,fontSize=16};
+            GUI.color = new Color(1f,.85f,.48f);
+            GUI.Label(new Rect(x,y,w,25f), "THE LAST CIRCLE    •    SPORELINGS   "+left+" / 10", style);
             // At age 20 the panel reads 30 s and the bar fills 60% of its track; under 12 s the
             // text turns orange-red.
-            float closure=UnityEngine.Mathf.Max(0f,50f-age); style.fontSize=13; UnityEngine.GUI.color=closure<12f?new UnityEngine.Color(1f,.44f,.25f):new UnityEngine.Color(.72f,1f,.54f);
-            UnityEngine.GUI.Label(new UnityEngine.Rect(x,y+21f,w,23f), "Closure   "+UnityEngine.Mathf.CeilToInt(closure)+" s      •      Safe radius   "+Brain.Safe(age)+" m", style);
-            UnityEngine.GUI.DrawTexture(new UnityEngine.Rect(x+8f,y+46f,(w-16f)*UnityEngine.Mathf.Clamp01(closure/50f),4f),UnityEngine.Texture2D.whiteTexture); UnityEngine.GUI.color=old;
+            float closure=Mathf.Max(0f,50f-age); style.fontSize=13; GUI.color=closure<12f?new Color(1f,.44f,.25f):new Color(.72f,1f,.54f);
+            GUI.Label(new Rect(x,y+21f,w,23f), "Closure   "+Mathf.CeilToInt(closure)+" s      •      Safe radius   "+Brain.Safe(age)+" m", style);
+            GUI.DrawTexture(new Rect(x+8f,y+46f,(w-16f)*Mathf.Clamp01(closure/50f),4f),Texture2D.whiteTexture); GUI.color=old;
         }
     }
 
