@@ -32,7 +32,7 @@ namespace EvreRia.Nature
 		internal static ConfigEntry<int> MinHarvest, MaxHarvest;
 		internal static ConfigEntry<int> Health;
 		internal static ConfigEntry<string> Extra;
-		internal static ConfigEntry<bool> Ultra, Fast, TrialTest;
+		internal static ConfigEntry<bool> OriginalBossMesh, Fast, TrialTest;
 		internal const string Boss = "BR_Mykorr";
 		internal const string Small = "BR_Sporeling";
 		/// <summary>
@@ -97,7 +97,7 @@ namespace EvreRia.Nature
 			Extra = Config.Bind("World", "ExtraItems", "", "Additional mushroom item prefab names, comma-separated.");
 			Fast = Config.Bind("World", "FastTest", false, "100% Sporeling chance; five harvests to summon Mykorr.");
 			TrialTest = Config.Bind("World", "TrialTest", false, "Mykorr starts at 10% health. For testing only.");
-			Ultra = Config.Bind("Client", "OriginalBossMesh", false, "Full 2.34-million triangle boss mesh at close range.");
+			OriginalBossMesh = Config.Bind("Client", "OriginalBossMesh", false, "Full 2.34-million triangle boss mesh at close range.");
 			Companion.Configure(Config);
 			new Harmony("evreria.naturerevenge").PatchAll();
 			Logger.LogInfo("Nature's Revenge 0.5.2");

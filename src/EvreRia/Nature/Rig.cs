@@ -252,7 +252,7 @@ namespace EvreRia.Nature
         vertices[0] = new Vector3(0f, 0f, 0.002f);
         for (int i = 0; i < 36; i++)
         {
-          float angle = i * 3.1415927f * 2f / 36f;
+          float angle = i * Mathf.PI * 2f / 36f;
           float cos = Mathf.Cos(angle);
           float sin = Mathf.Sin(angle);
           vertices[i + 1] = new Vector3(cos * 0.038f, sin * 0.018f - 0.007f * cos * cos, -0.009f * cos * cos);
@@ -748,7 +748,7 @@ namespace EvreRia.Nature
     /// <summary>
     /// Per-frame pose entry. A boss under size 2 uses level 1 within 12 units, else 2; otherwise
     /// level 2 beyond 29 (boss) or 14 units, level 0 within 9 or 4 (for the boss only with the
-    /// Ultra setting), else 1. A boss at 20 units uses 1.
+    /// OriginalBossMesh setting), else 1. A boss at 20 units uses 1.
     /// </summary>
     internal void Pose(int skill, float t, float age, float hp, float distance)
     {
@@ -756,7 +756,7 @@ namespace EvreRia.Nature
       bool small = boss && size < 2f;
       SetLOD(small
         ? (distance > 12f ? 2 : 1)
-        : distance > (boss ? 29 : 14) ? 2 : distance < (boss ? 9 : 4) && (!boss || Plugin.Ultra.Value) ? 0 : 1);
+        : distance > (boss ? 29 : 14) ? 2 : distance < (boss ? 9 : 4) && (!boss || Plugin.OriginalBossMesh.Value) ? 0 : 1);
       // The floor keeps the divisions by dt finite.
       float dt = Mathf.Max(0.001f, Time.deltaTime);
       float clock = Time.time;
@@ -770,7 +770,7 @@ namespace EvreRia.Nature
       float speed = velocity.magnitude;
       // Pace eases toward speed / 1.1, rising at 3 per second while moving faster than 0.15 and
       // changing at 5 per second otherwise.
-      pace = Mathf.MoveTowards(pace, Mathf.Clamp01(speed / (boss ? 1.1f : 1.1f)), dt * (speed > 0.15f ? 3 : 5));
+      pace = Mathf.MoveTowards(pace, Mathf.Clamp01(speed / 1.1f), dt * (speed > 0.15f ? 3 : 5));
       // Stride in world units: 1.96 at the default boss size and scaled with size, 0.32 for the
       // small form; a small form moving 0.16 advances half a cycle.
       float stride = boss ? 1.96f * size / 5.4f : 0.32f;
@@ -800,7 +800,7 @@ namespace EvreRia.Nature
       }
       // Walking is damped out during an action.
       if (acting) pace = Mathf.MoveTowards(pace, 0f, dt * 6f);
-      float walk = Mathf.Sin(phase * 2f * 3.1415927f) * pace;
+      float walk = Mathf.Sin(phase * 2f * Mathf.PI) * pace;
       float breath = Mathf.Sin(clock * (boss ? 1.15f : 2.5f));
       float pitch = 0f;
       float raise = 0f;
@@ -873,7 +873,7 @@ namespace EvreRia.Nature
       // degrees bend.
       if (boss)
       {
-        float sway = Mathf.Cos(phase * 2f * 3.1415927f) * pace;
+        float sway = Mathf.Cos(phase * 2f * Mathf.PI) * pace;
         pitch = pitch * 0.74f + breath * 1.55f + Mathf.Abs(sway) * 2f;
         twist += 2.8f * Mathf.Sin(clock * 0.63f) + walk * 4f;
         raise = raise * 0.79f + 4f * breath;
@@ -883,7 +883,7 @@ namespace EvreRia.Nature
       }
       // Skill 7 lunges in an arch from t = 0.34 to 0.87, peaking at 0.34 * size forward and 0.24 *
       // size up.
-      float lunge = skill == 7 & acting ? Mathf.Sin(3.1415927f * Smooth(0.34f, 0.87f, t)) : 0f;
+      float lunge = skill == 7 && acting ? Mathf.Sin(Mathf.PI * Smooth(0.34f, 0.87f, t)) : 0f;
       float slam = skill == 1 || skill == 3 || skill == 5 || skill == 9 ? hit * 0.075f : 0f;
       float crouch = slam + prep * 0.022f;
       float bob = (boss ? 0.008f : 0.018f) * Mathf.Abs(walk);
@@ -908,7 +908,7 @@ namespace EvreRia.Nature
         float cycle = Mathf.Repeat(phase + s * 0.5f, 1f);
         float swing = cycle < 0.6f ? 0f : Mathf.InverseLerp(0.6f, 1f, cycle);
         float reach = cycle < 0.6f ? Mathf.Lerp(0.5f, -0.5f, cycle / 0.6f) : Mathf.Lerp(-0.5f, 0.5f, Mathf.SmoothStep(0f, 1f, swing));
-        float lift = swing > 0f ? Mathf.Sin(swing * 3.1415927f) : 0f;
+        float lift = swing > 0f ? Mathf.Sin(swing * Mathf.PI) : 0f;
         int leg = 4 + s * 3;
         int arm = 10 + s * 3;
         Vector3 hip = pivots[leg] + Vector3.up * (crouch * 0.15f) + Vector3.right * walk * 0.009f;
