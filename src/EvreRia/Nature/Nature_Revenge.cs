@@ -281,7 +281,7 @@ namespace EvreRia.Nature
 			if (path != null) return;
 			object uid = AccessTools.Method(typeof(ZNet), "GetWorldUID", Type.EmptyTypes)?.Invoke(ZNet.instance, null);
 			// Without a world id from GetWorldUID, the file name uses "local".
-			path = Path.Combine(BepInEx.Paths.ConfigPath, "BR-HarvestWrath-" + (uid ?? "local") + ".txt");
+			path = Path.Combine(Paths.ConfigPath, "BR-HarvestWrath-" + (uid ?? "local") + ".txt");
 			if (File.Exists(path))
 			{
 				string[] s = File.ReadAllText(path).Split('|');
@@ -467,7 +467,7 @@ namespace EvreRia.Nature
 				ZPackage package = new ZPackage(); package.Write(__state.id); package.Write(__0); package.Write(__state.pos); package.Write(__state.type);
 				// __0 is the patched method's first argument and is sent as the harvesting peer;
 				// nothing is sent without a server peer.
-				EnsureBus(); long sender = ServerPeerId(); if (bus != null && sender != 0) bus.InvokeRoutedRPC(sender, "BR_Harvest_01", package);
+				EnsureBus(); long server = ServerPeerId(); if (bus != null && server != 0) bus.InvokeRoutedRPC(server, "BR_Harvest_01", package);
 			}
 		}
 	}
